@@ -126,8 +126,6 @@ namespace ReaderCFDI.Loader
         /// <summary>Reads the files into the books; a file that can't be read is recorded as failed and the rest go on.</summary>
         public DataSet Load(List<string> files)
         {
-            if (dsBooks == null)
-                InitConfig();
             dtUUIDsExistentes = new DataTable();
             dtUUIDsExistentes.Columns.Add("UUID");
             foreach (var file in files)
