@@ -423,12 +423,12 @@ namespace ImportCFDI.BusinessLayer
                 switch (bookImport.BookOrigen)
                 {
                     case "gMaestra":
-                        // The starting master id is the larger of the folio and the highest id
-                        // actually stored. This keeps new ids above existing rows even when the
-                        // folio is behind.
+                        // The starting master id is the larger of the folio and the id after the
+                        // highest one actually stored. This keeps new ids above existing rows even
+                        // when the folio is behind.
                         var FolioActualgMaestra = loaderQuerys.GetFolio(bookImport.BookDestino);
                         var lastgMaestraId = loaderQuerys.GetLastgMaestraId();
-                        gMaestraFolio = lastgMaestraId > FolioActualgMaestra ? lastgMaestraId : FolioActualgMaestra;
+                        gMaestraFolio = lastgMaestraId >= FolioActualgMaestra ? lastgMaestraId + 1 : FolioActualgMaestra;
                         // MasterId keeps the first new id before the decrement. ImportBulk passes
                         // it with the row count to record the last id used.
                         MasterId = gMaestraFolio;
@@ -1257,9 +1257,10 @@ namespace ImportCFDI.BusinessLayer
                     File.Delete(LockFile);
                 }
             }
-            catch (Exception)
+            catch (IOException)
             {
-                throw;
+                // Another import opened the lock file after the handle was released; it holds the
+                // lock now and deletes the file when it ends, so this import's result stands.
             }
         }
     }

@@ -79,11 +79,11 @@ namespace ImportCFDI.DataLayer
         }
 
         /// <summary>
-        /// Id que sigue al último guardado en la tabla maestra
+        /// Último id guardado en la tabla maestra, 0 si está vacía
         /// </summary>
         public int GetLastgMaestraId()
         {
-            return GetNextID(MasterTable);
+            return Convert.ToInt32(ExecuteScalar($"SELECT COALESCE(MAX(NUM_DOC), 0) FROM [dbo].[{MasterTable}]"));
         }
 
         /// <summary>
