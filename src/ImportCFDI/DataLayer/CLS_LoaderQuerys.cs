@@ -83,7 +83,7 @@ namespace ImportCFDI.DataLayer
         /// </summary>
         public int GetLastgMaestraId()
         {
-            return Convert.ToInt32(ExecuteScalar($"SELECT COALESCE(MAX(NUM_DOC), 0) FROM [dbo].[{MasterTable}]"));
+            return GetNextID(MasterTable) - 1;
         }
 
         /// <summary>
