@@ -396,7 +396,7 @@ namespace ImportCFDI.BusinessLayer
             var ComercioExteriorFolio = 0;
             var ComercioExteriorMercanciaFolio = 0;
             var MercanciaDescripcionEspecificaFolio = 0;
-            var ValesNEnc = 0;
+            var ValesDeDespensaENCFolio = 0;
             var EstadoDeCuentaCombustibleFolio = 0;
             var gACuentaTercerosFolio = 0;
             var TipoRelacionCFDIFolio = 0;
@@ -438,8 +438,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
 
                     case "gComprobanteENC":
-                        var FolioActualgComprobanteENC = loaderQuerys.GetFolio(bookImport.BookDestino);
-                        gComprobanteENCFolio = FolioActualgComprobanteENC;
+                        gComprobanteENCFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                         gComprobanteENCFolio -= 1;
                         foreach (DataRow dataRow in dataToImport.Tables["gComprobanteENC"].Rows)
                         {
@@ -461,8 +460,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "ImpuestoProducto":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ImpuestoProductoFolio = FolioActual;
+                            ImpuestoProductoFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ImpuestoProductoFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ImpuestoProducto"].Rows)
                             {
@@ -473,8 +471,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "ImpuestosTraslados":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ImpuestosTrasladosFolio = FolioActual;
+                            ImpuestosTrasladosFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ImpuestosTrasladosFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ImpuestosTraslados"].Rows)
                             {
@@ -486,8 +483,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "ImpuestosRetenciones":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ImpuestosRetencionesFolio = FolioActual;
+                            ImpuestosRetencionesFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ImpuestosRetencionesFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ImpuestosRetenciones"].Rows)
                             {
@@ -499,8 +495,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "ComplementosPagosPago":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComplementosPagosPagoFolio = FolioActual;
+                            ComplementosPagosPagoFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComplementosPagosPagoFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComplementosPagosPago"].Rows)
                             {
@@ -512,8 +507,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "ComplementosPagosDoctoRelacionado":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComplementosPagosDoctoRelacionadoFolio = FolioActual;
+                            ComplementosPagosDoctoRelacionadoFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComplementosPagosDoctoRelacionadoFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComplementosPagosDoctoRelacionado"].Rows)
                             {
@@ -527,8 +521,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "ComplementosPagosImpuestos":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComplementosPagosImpuestosFolio = FolioActual;
+                            ComplementosPagosImpuestosFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComplementosPagosImpuestosFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComplementosPagosImpuestos"].Rows)
                             {
@@ -539,8 +532,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ComplementosPagosTraslado":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComplementosPagosTrasladoFolio = FolioActual;
+                            ComplementosPagosTrasladoFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComplementosPagosTrasladoFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComplementosPagosTraslado"].Rows)
                             {
@@ -555,8 +547,7 @@ namespace ImportCFDI.BusinessLayer
                                     var _dataRows = dataToImport.Tables["ComplementosPagosDoctoRelacionado"].Select($"CVE_ENC = '{Convert.ToInt32(dataRow["OperacionId"].ToString())}'");
                                     if (_dataRows != null && _dataRows.Length > 0)
                                     {
-                                        var size = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
-                                        dataRow["OperacionId"] = size;
+                                        dataRow["OperacionId"] = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
                                     }
                                     else if (ComplementosPagosImpuestosFolio > 0)
                                     {
@@ -572,8 +563,7 @@ namespace ImportCFDI.BusinessLayer
                                     var _dataRows = dataToImport.Tables["ComplementosPagosPago"].Select($"CVE_ENC = '{Convert.ToInt32(dataRow["OperacionId"].ToString())}'");
                                     if (_dataRows != null && _dataRows.Length > 0)
                                     {
-                                        var size = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
-                                        dataRow["OperacionId"] = size;
+                                        dataRow["OperacionId"] = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
                                     }
                                     else if (ComplementosPagosImpuestosFolio > 0)
                                     {
@@ -589,8 +579,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ComplementosPagosRetencion":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComplementosPagosRetencionFolio = FolioActual;
+                            ComplementosPagosRetencionFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComplementosPagosRetencionFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComplementosPagosRetencion"].Rows)
                             {
@@ -603,8 +592,7 @@ namespace ImportCFDI.BusinessLayer
                                     var _dataRows = dataToImport.Tables["ComplementosPagosDoctoRelacionado"].Select($"CVE_ENC = '{Convert.ToInt32(dataRow["OperacionId"].ToString())}'");
                                     if (_dataRows != null && _dataRows.Length > 0)
                                     {
-                                        var size = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
-                                        dataRow["OperacionId"] = size;
+                                        dataRow["OperacionId"] = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
                                     }
                                     else if (ComplementosPagosImpuestosFolio > 0)
                                     {
@@ -620,8 +608,7 @@ namespace ImportCFDI.BusinessLayer
                                     var _dataRows = dataToImport.Tables["ComplementosPagosPago"].Select($"CVE_ENC = '{Convert.ToInt32(dataRow["OperacionId"].ToString())}'");
                                     if (_dataRows != null && _dataRows.Length > 0)
                                     {
-                                        var size = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
-                                        dataRow["OperacionId"] = size;
+                                        dataRow["OperacionId"] = Convert.ToInt32(_dataRows[0]["NUM_DOC"]);
                                     }
                                     else if (ComplementosPagosImpuestosFolio > 0)
                                     {
@@ -638,8 +625,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ComplementosPagosTotales":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComplementosPagosTotalesFolio = FolioActual;
+                            ComplementosPagosTotalesFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComplementosPagosTotalesFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComplementosPagosTotales"].Rows)
                             {
@@ -650,8 +636,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "gRecibos":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            gRecibosFolio = FolioActual;
+                            gRecibosFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             gRecibosFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["gRecibos"].Rows)
                             {
@@ -664,8 +649,7 @@ namespace ImportCFDI.BusinessLayer
 
                     case "AddendaNumOrden":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            AddendaNumOrdenFolio = FolioActual;
+                            AddendaNumOrdenFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             AddendaNumOrdenFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["AddendaNumOrden"].Rows)
                             {
@@ -678,8 +662,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ComercioExterior":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComercioExteriorFolio = FolioActual;
+                            ComercioExteriorFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComercioExteriorFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComercioExterior"].Rows)
                             {
@@ -690,8 +673,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ComercioExteriorMercancia":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ComercioExteriorMercanciaFolio = FolioActual;
+                            ComercioExteriorMercanciaFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ComercioExteriorMercanciaFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ComercioExteriorMercancia"].Rows)
                             {
@@ -704,8 +686,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "MercanciaDescripcionEspecifica":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            MercanciaDescripcionEspecificaFolio = FolioActual;
+                            MercanciaDescripcionEspecificaFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             MercanciaDescripcionEspecificaFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["MercanciaDescripcionEspecifica"].Rows)
                             {
@@ -718,12 +699,11 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ValesDeDespensaENC":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ValesNEnc = FolioActual;
-                            ValesNEnc -= 1;
+                            ValesDeDespensaENCFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
+                            ValesDeDespensaENCFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ValesDeDespensaENC"].Rows)
                             {
-                                dataRow["NUM_DOC"] = ValesNEnc + Convert.ToInt32(dataRow["NUM_DOC"].ToString());
+                                dataRow["NUM_DOC"] = ValesDeDespensaENCFolio + Convert.ToInt32(dataRow["NUM_DOC"].ToString());
                             }
                         }
                         break;
@@ -733,14 +713,13 @@ namespace ImportCFDI.BusinessLayer
                             // folio of their own, so the header case must run first.
                             foreach (DataRow dataRow in dataToImport.Tables["ValesDeDespensaDET"].Rows)
                             {
-                                dataRow["NUM_DOC"] = ValesNEnc + Convert.ToInt32(dataRow["NUM_DOC"].ToString());
+                                dataRow["NUM_DOC"] = ValesDeDespensaENCFolio + Convert.ToInt32(dataRow["NUM_DOC"].ToString());
                             }
                         }
                         break;
                     case "EstadoDeCuentaCombustible":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            EstadoDeCuentaCombustibleFolio = FolioActual;
+                            EstadoDeCuentaCombustibleFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             EstadoDeCuentaCombustibleFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["EstadoDeCuentaCombustible"].Rows)
                             {
@@ -750,8 +729,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ACuentaTerceros":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            gACuentaTercerosFolio = FolioActual;
+                            gACuentaTercerosFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             gACuentaTercerosFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ACuentaTerceros"].Rows)
                             {
@@ -762,8 +740,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "TipoRelacionCFDI":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            TipoRelacionCFDIFolio = FolioActual;
+                            TipoRelacionCFDIFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             TipoRelacionCFDIFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["TipoRelacionCFDI"].Rows)
                             {
@@ -774,11 +751,10 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "UUIDRelacionadoCFDI":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
                             // This case does not subtract one. With a folio of 500, position 1
                             // becomes 501. IdTipo uses the TipoRelacionCFDI offset, so that case
                             // must run first.
-                            UUIDRelacionadoFolio = FolioActual;
+                            UUIDRelacionadoFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
 
                             foreach (DataRow dataRow in dataToImport.Tables["UUIDRelacionadoCFDI"].Rows)
                             {
@@ -790,8 +766,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "gBitacora":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            gBitacoraFolio = FolioActual;
+                            gBitacoraFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             gBitacoraFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["gBitacora"].Rows)
                             {
@@ -807,8 +782,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "FailImportXml":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            FailImportXmlFolio = FolioActual;
+                            FailImportXmlFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             FailImportXmlFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["FailImportXml"].Rows)
                             {
@@ -820,8 +794,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ImpuestosLocales":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ImpuestosLocalesFolio = FolioActual;
+                            ImpuestosLocalesFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ImpuestosLocalesFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ImpuestosLocales"].Rows)
                             {
@@ -832,8 +805,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ImpuestosTrasladosLocales":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ImpuestosTrasladosLocalesFolio = FolioActual;
+                            ImpuestosTrasladosLocalesFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ImpuestosTrasladosLocalesFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ImpuestosTrasladosLocales"].Rows)
                             {
@@ -848,8 +820,7 @@ namespace ImportCFDI.BusinessLayer
                         break;
                     case "ImpuestosRetencionesLocales":
                         {
-                            var FolioActual = loaderQuerys.GetFolio(bookImport.BookDestino);
-                            ImpuestosRetencionesLocalesFolio = FolioActual;
+                            ImpuestosRetencionesLocalesFolio = loaderQuerys.GetFolio(bookImport.BookDestino);
                             ImpuestosRetencionesLocalesFolio -= 1;
                             foreach (DataRow dataRow in dataToImport.Tables["ImpuestosRetencionesLocales"].Rows)
                             {
