@@ -23,7 +23,7 @@ namespace ImportCFDI.BusinessLayer
         private LoaderDataSet LoaderDataSet;
         private readonly string LockFile;
         private CLS_ImportMessage Message { get; set; } = new CLS_ImportMessage();
-        private System.IO.FileStream reader;
+        private FileStream reader;
         #endregion
 
         #region Propiedades
@@ -94,15 +94,14 @@ namespace ImportCFDI.BusinessLayer
                 //lock mientras consultamos la base de datos, para evitar problemas en las busquedas y afecciones a integridad
                 ImportLock();
 
-                ConnectionString = this.ConnectionString;
                 if (string.IsNullOrWhiteSpace(pathXmls))
                     throw new Exception("Hacen falta parametros para iniciar el proceso");
-                var agruperBAL = new CLS_AgrupacionesBAL(ProductName.ToString(), ConnectionString);
-                _Agrupaciones = agruperBAL.GetAgrupacionesDefault();
+                var agrupacionesBAL = new CLS_AgrupacionesBAL(ProductName.ToString(), ConnectionString);
+                _Agrupaciones = agrupacionesBAL.GetAgrupacionesDefault();
                 settings.Aroupings = GetAgrupaciones();
                 ValidConfig(settings);
 
-                DirectoryInfo component = new DirectoryInfo(pathXmls);
+                DirectoryInfo directory = new DirectoryInfo(pathXmls);
 
                 FileInfo[] xmlsFiles;
                 // A path with an extension is treated as a single file and anything else as a
@@ -110,7 +109,7 @@ namespace ImportCFDI.BusinessLayer
                 if (Path.HasExtension(pathXmls))
                     xmlsFiles = new FileInfo[] { new FileInfo(pathXmls) };
                 else
-                    xmlsFiles = component.GetFiles("*.xml");
+                    xmlsFiles = directory.GetFiles("*.xml");
 
                 var conteo = 0;
                 var counter = 0;
@@ -267,8 +266,7 @@ namespace ImportCFDI.BusinessLayer
             // One connection and one ReadCommitted transaction cover the delete of replaced
             // invoices, the id lookups, every table copy and the folio updates of a batch. A
             // failure anywhere rolls all of it back, including the deletion.
-            SqlConnection Connection = null;
-            Connection = new SqlConnection($@"{ConnectionString};timeout=9999");
+            SqlConnection Connection = new SqlConnection($@"{ConnectionString};timeout=9999");
             SqlTransaction transacConnection = null;
 
             var BookName = string.Empty;
@@ -278,7 +276,6 @@ namespace ImportCFDI.BusinessLayer
                 Connection.Open();
                 transacConnection = Connection.BeginTransaction(IsolationLevel.ReadCommitted);
                 this.Message.Title = "Importando Xmls...";
-                var mensajesError = string.Empty;
                 var loaderQuerys = new CLS_LoaderQuerys(transacConnection);
                 loaderQuerys.Product = ProductName.ToString();
                 // For overwrite, existing UUIDs are bulk-copied into a session temp table
@@ -1006,37 +1003,33 @@ namespace ImportCFDI.BusinessLayer
             {
                 // Every DataTable column must have a catalog row. Otherwise indexing [0] of the
                 // empty result throws and the book is reported as failed.
-                var _row = dtLibroFIDA.Select("NOMBRE = '" + dataColumn.ColumnName + "' AND SECCION = 'E'")[0];
-                if (_row != null)
+                var row = dtLibroFIDA.Select("NOMBRE = '" + dataColumn.ColumnName + "' AND SECCION = 'E'")[0];
+                if (row != null)
                 {
-                    var row = _row;
-                    if (row != null)
+                    _listFields.Add(row["NOMBRE"].ToString());
+                    switch (row["TIPO"].ToString())
                     {
-                        _listFields.Add(row["NOMBRE"].ToString());
-                        switch (row["TIPO"].ToString())
-                        {
-                            case "CLAVE":
-                            case "TEXTO":
-                            case "ARCHIVO":
-                                // nvarchar accepts lengths up to 4000, so longer catalog lengths
-                                // become nvarchar(MAX). A length of 5000 gives nvarchar(MAX), and
-                                // a length of 50 gives nvarchar(50).
-                                _listOfFields.Add($"{row["NOMBRE"].ToString()} nvarchar({(Convert.ToInt32(row["LONGITUD"]) > 4000 ? "MAX" : row["LONGITUD"])})");
-                                break;
+                        case "CLAVE":
+                        case "TEXTO":
+                        case "ARCHIVO":
+                            // nvarchar accepts lengths up to 4000, so longer catalog lengths
+                            // become nvarchar(MAX). A length of 5000 gives nvarchar(MAX), and
+                            // a length of 50 gives nvarchar(50).
+                            _listOfFields.Add($"{row["NOMBRE"].ToString()} nvarchar({(Convert.ToInt32(row["LONGITUD"]) > 4000 ? "MAX" : row["LONGITUD"])})");
+                            break;
 
-                            case "NUMERO":
-                                _listOfFields.Add($"{row["NOMBRE"].ToString()} float");
-                                break;
+                        case "NUMERO":
+                            _listOfFields.Add($"{row["NOMBRE"].ToString()} float");
+                            break;
 
-                            case "FECHA":
-                                _listOfFields.Add($"{row["NOMBRE"].ToString()} datetime");
-                                break;
+                        case "FECHA":
+                            _listOfFields.Add($"{row["NOMBRE"].ToString()} datetime");
+                            break;
 
-                            case "SINO":
-                                _listOfFields.Add($"{row["NOMBRE"].ToString()} bit");
-                                break;
+                        case "SINO":
+                            _listOfFields.Add($"{row["NOMBRE"].ToString()} bit");
+                            break;
 
-                        }
                     }
                 }
             }
